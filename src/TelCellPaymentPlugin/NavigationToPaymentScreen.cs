@@ -5,6 +5,7 @@ using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.UI;
 using System;
 using System.Runtime.Remoting;
+using Brarovo.Front.Api.TelCellPaymentPlugin.Helpers;
 using Brarovo.Front.Api.TelCellPaymentPlugin.PaymentClass;
 using System.Threading;
 
@@ -44,7 +45,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 
             if (PluginHelpers.Config.RestaurantMode)
             { // стоп таймер (если он включен)
-                uploader.sendingQueueTimer.Change(System.Threading.Timeout.InfiniteTimeSpan, System.Threading.Timeout.InfiniteTimeSpan);
+                ObservableEventsHelpers.TimerBlockerPublish(true);
                 PluginContext.Log.Debug("NavigationToPaymentScreen.PaymentScreen :: sendingQueueTimer :: Timer paused.");
                
             }
@@ -53,17 +54,16 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 
             int c = 0;
             bool paid = false;
+            var qc = new QrCodeDataClass   // запрос получения статуса счета заказа
+            {
+                OrderId = order.Id,
+                RequestBillString = new GetPaymentStatus(order.Id, string.Empty).ToStringBillCheque()
+            };
             if (!PluginHelpers.DBQueue.FindOrderInQueue(order.Id)) // если заказ не ждёт отправки
             {
                 for (; c < PluginHelpers.Config.NumberOfAttempts; c++)
                 {
-                    var qc = new QueueClass   // через очередь (искусственно) отправляем запрос получения статуса
-                    {
-                        OrderId = order.Id,
-                        RequestString = new GetPaymentStatus(order.Id, string.Empty).ToStringBillCheque()
-                    };
-
-                    var resPayingBill = this.uploader.GetPaymentBillStatusResponse(qc, operationService, true); //узнаём статус
+                    var resPayingBill = this.uploader.GetPaymentBillStatusResponse(qc, EnumTelCellSending.Bill); //узнаём статус
 
                     if (resPayingBill != null && resPayingBill.Context?.Status == EnumTelCellState.PAID) //если чек на оплату прошел полностью, выходим из запросов
                     {
@@ -77,7 +77,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             while (!paid && c < PluginHelpers.Config.NumberOfAttempts)
             {
                 // Проверяем, оплатили ли чек
-                var res = this.uploader.GetPaymentBillStatusResponse(order.Id, operationService, true);
+                var res = this.uploader.GetPaymentBillStatusResponse(qc, EnumTelCellSending.Bill);
 
                 if (res != null && res.Context?.Status == EnumTelCellState.PAID) //если чек на оплату прошел полностью, выходим из запросов
                 {
@@ -89,8 +89,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 
             if (PluginHelpers.Config.RestaurantMode)
             { // запуск таймера
-                var interval = TimeSpan.FromSeconds(PluginHelpers.Config.TimeoutQueueSec);
-                uploader.sendingQueueTimer.Change(interval, interval);
+                ObservableEventsHelpers.TimerBlockerPublish(false);
                 PluginContext.Log.Debug("NavigationToPaymentScreen.PaymentScreen :: sendingQueueTimer :: Timer started.");
             }
             //возобновляем обработку очереди

@@ -115,7 +115,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             {
                 QRCodeGenerator qrGenerator = new QRCodeGenerator();
                 QRCode qrCode1 = new QRCode(qrGenerator.CreateQrCode(qrCode.QrCode, QRCodeGenerator.ECCLevel.Q));
-                var img = qrCode1.GetGraphic(3);
+                qrCodeImage.Source = Convert(qrCode1.GetGraphic(3));
             }
             System.Threading.Tasks.Task.Run(() => this.initialize());
             PluginHelpers.Debug(PluginContext.Log, "PaymentWindow.ContentRendered :: finished");

@@ -1,3 +1,7 @@
+using System;
+using System.Linq;
+using System.Runtime.Serialization;
+using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.TelCellPayment.SQL;
 using Brarovo.Front.Api.TelCellPaymentPlugin.Properties;
 
@@ -15,8 +19,11 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 
         public static TelCellConfig Config;
 
+        public static string PaymentSystemName => Settings.Default.RestaurantPaymentSystemName;
 
-        private static string GetQRSize()
+        public static string PluginName => $"{ThisAssembly.AssemblyName}/{ThisAssembly.AssemblyInformationalVersion}";
+
+        public static string GetQrSize()
         {
             string res = string.Empty;
             switch (Properties.Settings.Default.QRCodeSize)
@@ -41,7 +48,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             return res;
         }
 
-        private static string GetQRCorrection()
+        public static string GetQrCorrection()
         {
             string res = string.Empty;
             switch (Properties.Settings.Default.QRCodeCorrection)
@@ -78,11 +85,31 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                 ShopId = Settings.Default.ShopId,
                 ShopKey = Settings.Default.ShopKey,
                 RestaurantPaymentSystemName = Settings.Default.RestaurantPaymentSystemName,
-                QRCodeCorrection = GetQRCorrection(),
-                QRCodeSize = GetQRSize(),
+                QRCodeCorrection = GetQrCorrection(),
+                QRCodeSize = GetQrSize(),
                 TelCellMessage = Settings.Default.TelCellMessage
             };
         }
+
+        /// <summary> Пишет в лог только в режиме отладки </summary>
+        public static void Debug(ILog log, string text) => log.Debug(text);
+
+        /// <summary> Пишет объект (JSON) в лог только в режиме отладки </summary>
+        public static void Debug(ILog log, object data)
+        {
+            if (Config.DebugMode)
+            {
+                log.DebugObject(data);
+            }
+        }
+
+        /// <summary> Учетные данные пользователя плагина </summary>
+        public static ICredentials GetDefaultCredentials(IOperationService operationService) => operationService.GetCredentials();
+
+        /// <summary> Значение EnumMember элемента перечисления </summary>
+        public static string GetEnumMemberValue<T>(T value) where T : Enum =>
+            typeof(T).GetField(value.ToString()).GetCustomAttributes(typeof(EnumMemberAttribute), false)
+                .Cast<EnumMemberAttribute>().FirstOrDefault()?.Value;
     }
 
     public class TelCellConfig

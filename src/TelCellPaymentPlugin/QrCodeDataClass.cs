@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using static Brarovo.Front.Api.TelCellPaymentPlugin.PaymentClass;
+using Brarovo.Front.Api.TelCellPaymentPlugin.PaymentClass;
 
 namespace Brarovo.Front.Api.TelCellPaymentPlugin
 {

@@ -11,14 +11,12 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Brarovo.Front.Api.Attributes;
-using Brarovo.Front.Api.Attributes.JetBrains;
 using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.Data.Security;
-using Brarovo.Front.Api.Data.Security.OperationPrivileges;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.OperationContexts;
@@ -161,7 +159,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             {
                 TelCellResponse answer = uploader.GetPaymentBillStatusResponse(qrData, EnumTelCellSending.Reject);
 
-                if (string.IsNullOrEmpty(answer.ErrorCode))
+                if (!string.IsNullOrEmpty(answer.ErrorCode))
                 {
                     PluginContext.Operations.AddErrorMessage($"Error message from host:\nCode : {answer.ErrorCode}\nDescription : {answer.ErrorDescription}"
                         , PluginHelpers.PaymentSystemName);

@@ -19,7 +19,6 @@ using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.TelCellPayment;
-using Brarovo.Front.Api.TelCellPayment.Internals;
 using Brarovo.Front.Api.TelCellPaymentPlugin;
 using Brarovo.Front.Api.TelCellPaymentPlugin.Helpers;
 using Brarovo.Front.Api.TelCellPaymentPlugin.Json;

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.TelCellPayment;
-using Brarovo.Front.Api.TelCellPayment.Internals;
 using Brarovo.Front.Api.TelCellPaymentPlugin.Helpers;
 using Brarovo.Front.Api.TelCellPaymentPlugin.InternalClasses;
 using Brarovo.Front.Api.TelCellPaymentPlugin.Json;
@@ -25,7 +24,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 
 		public TelCellUploader()
 		{
-			restClient = new RestClient("https://telcellmoney.am/invoices")
+			restClient = new RestClient(Settings.Default.TelCellServiceUrl)
 			{
 				Timeout = 1000 * Settings.Default.TimeoutRequestSec,
 				ReadWriteTimeout = 1000 * Settings.Default.TimeoutRequestSec

@@ -5,7 +5,10 @@ using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Editors;
 using Brarovo.Front.Api.Exceptions;
+using Brarovo.Front.Api.TelCellPayment.SQL;
 using Brarovo.Front.Api.TelCellPaymentPlugin.Json;
+using Brarovo.Front.Api.TelCellPaymentPlugin.PaymentClass;
+using SQLCompact;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
@@ -205,7 +208,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             if (paymentItem != null)
                 item = order.Payments.FirstOrDefault(p => p.Type.Id == paymentItem.Type.Id);
             else
-                item = order.Payments.FirstOrDefault(p => p.Type == TelCellPaymentPlugin.paymentType);
+                item = order.Payments.FirstOrDefault(p => p.Type == TelCellPaymentPlugin.PaymentType);
 
             if (item == null)
             {
@@ -216,7 +219,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                 }
                 else
                 {
-                    editSession.AddPaymentItem(res.Context.PaidSum, null, TelCellPaymentPlugin.paymentType, order); 
+                    editSession.AddPaymentItem(res.Context.PaidSum, null, TelCellPaymentPlugin.PaymentType, order); 
                 }
                 editSession.AddOrderExternalData("TelCellRollBack", JsonConvert.SerializeObject(res), order);
                 operationService.SubmitChanges(operationService.GetCredentials(), editSession);
@@ -228,6 +231,72 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                 editSession.AddOrderExternalData("TelCellRollBack", JsonConvert.SerializeObject(res), order);
                 operationService.SubmitChanges(operationService.GetCredentials(), editSession);
             }
+        }
+
+        /// <summary> Ключ внешних данных заказа с данными счета </summary>
+        private const string QrCodeDataKey = "TelCellQrCodeData";
+
+        /// <summary> Настройки и локальное хранилище плагина </summary>
+        public static void InitializeStorage()
+        {
+            PluginHelpers.Load();
+            SQL40.Initialize();
+            TelCellPaymentContext.CreateDB();
+            TelCellQueue.CreateDB();
+        }
+
+        /// <summary> Создает счет для заказа, сохраняет его данные в заказе и возвращает текст QR-кода </summary>
+        /// <param name="sum">Сумма счета; отрицательная - вся сумма заказа</param>
+        public static string GenerateQrData(this IOrder order, decimal sum, string buyer = null, bool isClientQr = false)
+        {
+            if (sum < 0)
+            {
+                sum = order.ResultSum;
+            }
+
+            int iteration = (order.ExistsTelCellDataToOrder()?.Iteration ?? 0) + 1;
+            DateTime validTime = DateTime.Now.AddMinutes(PluginHelpers.Config.PrechequeTimeOutMin);
+            NewBill bill = new NewBill(order.Id, sum, order.Waiter.Name, validTime, iteration.ToString(), "51", buyer);
+            GetPaymentStatus status = new GetPaymentStatus(order.Id, bill.CurrentTime, bill.Invoice);
+
+            QrCodeDataClass qrData = new QrCodeDataClass
+            {
+                Iteration = iteration,
+                QrCode = bill.ToString(),
+                BillData = bill,
+                ExpiriedDate = validTime,
+                IsClientQr = isClientQr,
+                RequestBillString = status.ToStringBillCheque(),
+                RequestClearString = status.ToStringClearBill(),
+                RequestCancelString = status.ToStringCancelBill(),
+                OrderNumber = order.Number,
+                OrderId = order.Id,
+                ResultSum = sum
+            };
+
+            IEditSession session = PluginContext.Operations.CreateEditSession();
+            session.AddOrderExternalData(QrCodeDataKey, JsonConvert.SerializeObject(qrData), order);
+            PluginContext.Operations.SubmitChanges(PluginHelpers.GetDefaultCredentials(PluginContext.Operations), session);
+            return qrData.QrCode;
+        }
+
+        /// <summary> Данные счета, которые сейчас хранятся в заказе, или null </summary>
+        public static QrCodeDataClass ExistsTelCellDataToOrder(this IOrder order)
+        {
+            string json = PluginContext.Operations.TryGetOrderExternalDataByKey(order, QrCodeDataKey);
+            return string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<QrCodeDataClass>(json);
+        }
+
+        /// <summary> Удаляет данные счета из заказа и возвращает то, что в нем осталось (null) </summary>
+        public static QrCodeDataClass DeleteTelCellDataFromOrder(this IOrder order)
+        {
+            if (order.ExistsTelCellDataToOrder() != null)
+            {
+                IEditSession session = PluginContext.Operations.CreateEditSession();
+                session.DeleteOrderExternalData(QrCodeDataKey, order);
+                PluginContext.Operations.SubmitChanges(PluginHelpers.GetDefaultCredentials(PluginContext.Operations), session);
+            }
+            return order.ExistsTelCellDataToOrder();
         }
   }
 }

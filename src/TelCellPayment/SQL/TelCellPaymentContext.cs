@@ -13,7 +13,6 @@ using Brarovo.Front.Api.Exceptions;
 
 using Brarovo.Front.Api.TelCellPaymentPlugin;
 using Brarovo.Front.Api.TelCellPaymentPlugin.Json;
-using Brarovo.Front.Api.TelCellPaymentPlugin.Enums;
 
 using SQLCompact;
 

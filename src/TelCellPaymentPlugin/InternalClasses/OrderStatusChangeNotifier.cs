@@ -100,7 +100,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin.InternalClasses
         /// <param name="order">Заказ.</param>
         private void OnOrderStorned(IOrder order)
         {
-            if(order.Payments.Any(x => x.Type.Id == TelCellPaymentPlugin.paymentType.Id))
+            if(order.Payments.Any(x => x.Type.Id == TelCellPaymentPlugin.PaymentType.Id))
             {
                 PluginContext.Log.Warn($"Storned order {order.Id} contain TelCell payment.");
                 PluginHelpers.DBQueue.AddInQueue(order.Id, EnumTelCellSending.Cancel, EnumTelCellSendingState.New);

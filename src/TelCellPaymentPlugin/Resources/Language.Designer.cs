@@ -8,7 +8,7 @@
 // </auto-generated>
 //------------------------------------------------------------------------------
 
-namespace Brarovo.Front.Api.TelCellPaymentPlugin.Language {
+namespace Brarovo.Front.Api.TelCellPaymentPlugin.Resources {
     using System;
     
     
@@ -39,7 +39,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin.Language {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Brarovo.Front.Api.TelCellPaymentPlugin.Language.Language", typeof(Language).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Brarovo.Front.Api.TelCellPaymentPlugin.Resources.Language", typeof(Language).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
@@ -129,6 +129,105 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin.Language {
         internal static string WelcomeMessage {
             get {
                 return ResourceManager.GetString("WelcomeMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Возврат оплаты не может быть выполнен..
+        /// </summary>
+        internal static string EmergencyCancelPayment_ReturnCantBeCompleted {
+            get {
+                return ResourceManager.GetString("EmergencyCancelPayment_ReturnCantBeCompleted", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Отправка запроса на сервер....
+        /// </summary>
+        internal static string GetPaymentBillStatusResponse_SendRequestToHost {
+            get {
+                return ResourceManager.GetString("GetPaymentBillStatusResponse_SendRequestToHost", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Операция не завершена, попробуйте еще раз..
+        /// </summary>
+        internal static string Pay_OperationNotCompleted {
+            get {
+                return ResourceManager.GetString("Pay_OperationNotCompleted", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Считать QR-код клиента.
+        /// </summary>
+        internal static string TelCellMenu_QRClient {
+            get {
+                return ResourceManager.GetString("TelCellMenu_QRClient", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Напечатать QR-код для оплаты.
+        /// </summary>
+        internal static string TelCellMenu_ShowQr {
+            get {
+                return ResourceManager.GetString("TelCellMenu_ShowQr", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Не удалось получить новый QR-код, попробуйте еще раз..
+        /// </summary>
+        internal static string TelCellPaymentPlugin_BillChequePrintingSubscribe_NewQrCantRecievedTryAgain {
+            get {
+                return ResourceManager.GetString("TelCellPaymentPlugin_BillChequePrintingSubscribe_NewQrCantRecievedTryAgain", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Прежний QR-код не действителен, используйте этот..
+        /// </summary>
+        internal static string TelCellPaymentPlugin_BillChequePrintingSubscribe_OldQrCodeNotActive {
+            get {
+                return ResourceManager.GetString("TelCellPaymentPlugin_BillChequePrintingSubscribe_OldQrCodeNotActive", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Оплата «{0}» уже добавлена в заказ..
+        /// </summary>
+        internal static string TelCellPaymentProcessor_CollectData_PaymentAlreadyRegistredInOrder {
+            get {
+                return ResourceManager.GetString("TelCellPaymentProcessor_CollectData_PaymentAlreadyRegistredInOrder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Способ оплаты не выбран..
+        /// </summary>
+        internal static string TelCellPaymentProcessor_CollectData_PaymentValueNotSelected {
+            get {
+                return ResourceManager.GetString("TelCellPaymentProcessor_CollectData_PaymentValueNotSelected", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Напечатать QR-код еще раз?.
+        /// </summary>
+        internal static string TelCellPaymentProcessor_Pay_PrintQrAgain {
+            get {
+                return ResourceManager.GetString("TelCellPaymentProcessor_Pay_PrintQrAgain", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Нет данных для возврата оплаты..
+        /// </summary>
+        internal static string TelCellReturnPayment_NoDataToReturnByTelCell {
+            get {
+                return ResourceManager.GetString("TelCellReturnPayment_NoDataToReturnByTelCell", resourceCulture);
             }
         }
     }
