@@ -97,62 +97,69 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 			}
 			string text = string.Empty;
 			bool printQr = false;
-			// Raised here and lowered before Pay returns or throws on a failed window status; an
-			// exception earlier in the method leaves it raised.
+			// Raised here and lowered again on every way out of Pay, so the background check resumes.
 			ObservableEventsHelpers.TimerBlockerPublish?.Invoke(true);
-			if (payByClientQr)
+			try
 			{
-				PluginContext.Log.Info("Pay by user QR...");
-				string buyerCode = string.Empty;
-				// Both a scanned barcode and typed text are accepted as the guest's code; an empty
-				// result aborts before any invoice data is generated.
-				IInputDialogResult inputDialogResult = viewManager.ShowExtendedKeyboardDialog(PaymentSystemName, string.Empty, false, 20, false, false, false, true);
-				BarcodeInputDialogResult barcodeInputDialogResult = inputDialogResult as BarcodeInputDialogResult;
-				if (barcodeInputDialogResult != null)
+				if (payByClientQr)
 				{
-					buyerCode = barcodeInputDialogResult.Barcode;
-				}
-				StringInputDialogResult stringInputDialogResult = inputDialogResult as StringInputDialogResult;
-				if (stringInputDialogResult != null)
-				{
-					buyerCode = stringInputDialogResult.Result;
-				}
-				PluginContext.Log.Info("Pay by user QR buyerCode :" + buyerCode);
-				if (string.IsNullOrEmpty(buyerCode))
-				{
-					throw new PaymentActionFailedException("Не указан код клиента.");
-				}
-				PluginContext.Log.Info("telCellData not exist generate by QR...");
-				order.GenerateQrData(sum, buyerCode, true);
-			}
-			else
-			{
-				PluginHelpers.Debug(PluginContext.Log, $"Pay :: Order in '{order.Status}' status");
-				// Only an order in Bill status can reuse stored invoice data; in any other status
-				// a new QR is always generated and printed.
-				if (order.Status == OrderStatus.Bill)
-				{
-					QrCodeDataClass qrCodeDataClass = order.ExistsTelCellDataToOrder();
-					// Stored data created for a guest's code is never reused as a printed QR, so
-					// it is treated as absent.
-					if (qrCodeDataClass != null && qrCodeDataClass.IsClientQr)
+					PluginContext.Log.Info("Pay by user QR...");
+					string buyerCode = string.Empty;
+					// Both a scanned barcode and typed text are accepted as the guest's code; an empty
+					// result aborts before any invoice data is generated.
+					IInputDialogResult inputDialogResult = viewManager.ShowExtendedKeyboardDialog(PaymentSystemName, string.Empty, false, 20, false, false, false, true);
+					BarcodeInputDialogResult barcodeInputDialogResult = inputDialogResult as BarcodeInputDialogResult;
+					if (barcodeInputDialogResult != null)
 					{
-						qrCodeDataClass = null;
+						buyerCode = barcodeInputDialogResult.Barcode;
 					}
-					if (qrCodeDataClass != null)
+					StringInputDialogResult stringInputDialogResult = inputDialogResult as StringInputDialogResult;
+					if (stringInputDialogResult != null)
 					{
-						// An expired invoice or a changed sum needs new QR data; with the same sum
-						// and an unexpired invoice the cashier decides whether to reprint the
-						// existing code.
-						if (qrCodeDataClass.ExpiriedDate.Value < DateTime.Now)
+						buyerCode = stringInputDialogResult.Result;
+					}
+					PluginContext.Log.Info("Pay by user QR buyerCode :" + buyerCode);
+					if (string.IsNullOrEmpty(buyerCode))
+					{
+						throw new PaymentActionFailedException("Не указан код клиента.");
+					}
+					PluginContext.Log.Info("telCellData not exist generate by QR...");
+					order.GenerateQrData(sum, buyerCode, true);
+				}
+				else
+				{
+					PluginHelpers.Debug(PluginContext.Log, $"Pay :: Order in '{order.Status}' status");
+					// Only an order in Bill status can reuse stored invoice data; in any other status
+					// a new QR is always generated and printed.
+					if (order.Status == OrderStatus.Bill)
+					{
+						QrCodeDataClass qrCodeDataClass = order.ExistsTelCellDataToOrder();
+						// Stored data created for a guest's code is never reused as a printed QR, so
+						// it is treated as absent.
+						if (qrCodeDataClass != null && qrCodeDataClass.IsClientQr)
 						{
-							text = order.GenerateQrData(sum);
-							printQr = true;
+							qrCodeDataClass = null;
 						}
-						else if (sum == qrCodeDataClass.ResultSum)
+						if (qrCodeDataClass != null)
 						{
-							printQr = viewManager.ShowYesNoPopup(PluginHelpers.PaymentSystemName, Language.TelCellPaymentProcessor_Pay_PrintQrAgain);
-							text = qrCodeDataClass.QrCode;
+							// An expired invoice or a changed sum needs new QR data; with the same sum
+							// and an unexpired invoice the cashier decides whether to reprint the
+							// existing code.
+							if (qrCodeDataClass.ExpiriedDate.Value < DateTime.Now)
+							{
+								text = order.GenerateQrData(sum);
+								printQr = true;
+							}
+							else if (sum == qrCodeDataClass.ResultSum)
+							{
+								printQr = viewManager.ShowYesNoPopup(PluginHelpers.PaymentSystemName, Language.TelCellPaymentProcessor_Pay_PrintQrAgain);
+								text = qrCodeDataClass.QrCode;
+							}
+							else
+							{
+								text = order.GenerateQrData(sum);
+								printQr = true;
+							}
 						}
 						else
 						{
@@ -165,65 +172,61 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 						text = order.GenerateQrData(sum);
 						printQr = true;
 					}
-				}
-				else
-				{
-					text = order.GenerateQrData(sum);
-					printQr = true;
-				}
-				if (printQr)
-				{
-					// The slip carries the configured message and the QR text in the printer's
-					// markup, ending with the np element.
-					XElement doc = new XElement("doc", new XElement("center", Settings.Default.TelCellMessage, new XElement("qrcode", new XAttribute("size", PluginHelpers.GetQrSize()), new XAttribute("correction", PluginHelpers.GetQrCorrection()), text), new XElement("np")));
-					PluginHelpers.Debug(PluginContext.Log, doc.InnerXML());
-					ReceiptSlip value = new ReceiptSlip
+					if (printQr)
 					{
-						Doc = doc
-					};
-					printer.Print(value);
-				}
-			}
-			CancellationTokenSource cts = new CancellationTokenSource();
-			PaymentWindow paymentWindow = null;
-			_ = cts.Token;
-			PluginHelpers.Debug(PluginContext.Log, "Pay  :: external screen started");
-			// Read after GenerateQrData so the window gets the invoice data created above.
-			QrCodeDataClass orderExistData = order.ExistsTelCellDataToOrder();
-			PluginHelpers.Debug(PluginContext.Log, "Pay  :: ExternalData : " + JsonConvert.SerializeObject(orderExistData));
-			// The window must be shown on the WPF dispatcher thread; Wait blocks Pay until the
-			// dialog closes, so the result is known before the status is checked.
-			Task task = new Task(delegate
-			{
-				Application.Current.Dispatcher.Invoke(delegate
-				{
-					try
-					{
-						paymentWindow = new PaymentWindow(orderExistData, uploader, payByClientQr ? EnumTelCellSending.PayByClientQr : EnumTelCellSending.Bill);
-						paymentWindow.ShowDialog();
-						cts.Cancel();
+						// The slip carries the configured message and the QR text in the printer's
+						// markup, ending with the np element.
+						XElement doc = new XElement("doc", new XElement("center", Settings.Default.TelCellMessage, new XElement("qrcode", new XAttribute("size", PluginHelpers.GetQrSize()), new XAttribute("correction", PluginHelpers.GetQrCorrection()), text), new XElement("np")));
+						PluginHelpers.Debug(PluginContext.Log, doc.InnerXML());
+						ReceiptSlip value = new ReceiptSlip
+						{
+							Doc = doc
+						};
+						printer.Print(value);
 					}
-					catch (Exception ex2)
+				}
+				CancellationTokenSource cts = new CancellationTokenSource();
+				PaymentWindow paymentWindow = null;
+				_ = cts.Token;
+				PluginHelpers.Debug(PluginContext.Log, "Pay  :: external screen started");
+				// Read after GenerateQrData so the window gets the invoice data created above.
+				QrCodeDataClass orderExistData = order.ExistsTelCellDataToOrder();
+				PluginHelpers.Debug(PluginContext.Log, "Pay  :: ExternalData : " + JsonConvert.SerializeObject(orderExistData));
+				// The window must be shown on the WPF dispatcher thread; Wait blocks Pay until the
+				// dialog closes, so the result is known before the status is checked.
+				Task task = new Task(delegate
+				{
+					Application.Current.Dispatcher.Invoke(delegate
 					{
-						PluginContext.Log.Info(ex2.ToString());
-					}
+						try
+						{
+							paymentWindow = new PaymentWindow(orderExistData, uploader, payByClientQr ? EnumTelCellSending.PayByClientQr : EnumTelCellSending.Bill);
+							paymentWindow.ShowDialog();
+							cts.Cancel();
+						}
+						catch (Exception ex2)
+						{
+							PluginContext.Log.Info(ex2.ToString());
+						}
+					});
 				});
-			});
-			task.Start();
-			task.Wait();
-			// If the window throws while being created, paymentWindow stays null and this line
-			// throws a NullReferenceException instead of a payment failure.
-			if (paymentWindow.ReturnStatus == ReturnStatus.Failed)
+				task.Start();
+				task.Wait();
+				// A window that could not be shown is a payment that did not complete.
+				if (paymentWindow == null || paymentWindow.ReturnStatus == ReturnStatus.Failed)
+				{
+					throw new PaymentActionFailedException(Language.Pay_OperationNotCompleted);
+				}
+				// The invoice data is saved as rollback data before it is deleted from the order,
+				// because refunds and cancellations read it only from the rollback data.
+				context.SetRollbackData(JsonConvert.SerializeObject(order.ExistsTelCellDataToOrder()));
+				order.DeleteTelCellDataFromOrder();
+				PluginContext.Log.Info($"TelCellPaymentProcessor.PaySilently :: Order #{order.Number} ({order.Id}) has been payment normally.");
+			}
+			finally
 			{
 				ObservableEventsHelpers.TimerBlockerPublish?.Invoke(false);
-				throw new PaymentActionFailedException(Language.Pay_OperationNotCompleted);
 			}
-			// The invoice data is saved as rollback data before it is deleted from the order,
-			// because refunds and cancellations read it only from the rollback data.
-			context.SetRollbackData(JsonConvert.SerializeObject(order.ExistsTelCellDataToOrder()));
-			ObservableEventsHelpers.TimerBlockerPublish?.Invoke(false);
-			order.DeleteTelCellDataFromOrder();
-			PluginContext.Log.Info($"TelCellPaymentProcessor.PaySilently :: Order #{order.Number} ({order.Id}) has been payment normally.");
 		}
 
 		public void EmergencyCancelPayment(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, UI.IViewManager viewManager, IPaymentDataContext context)
