@@ -25,6 +25,19 @@ namespace TelCellPaymentPlugin.Tests
 
         public static FrontHost Host => host.Value;
 
+        private static readonly Lazy<Brarovo.Front.Api.TelCellPaymentPlugin.TelCellPaymentPlugin> plugin =
+            new Lazy<Brarovo.Front.Api.TelCellPaymentPlugin.TelCellPaymentPlugin>(() => new Brarovo.Front.Api.TelCellPaymentPlugin.TelCellPaymentPlugin());
+
+        /// <summary>The plug-in as the host creates it: storage, uploader and processor are set up before the refused licence.</summary>
+        public static Brarovo.Front.Api.TelCellPaymentPlugin.TelCellPaymentPlugin Plugin
+        {
+            get
+            {
+                _ = Host;
+                return plugin.Value;
+            }
+        }
+
         public static string Md5(string text) =>
             string.Concat(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(text)).Select(b => b.ToString("x2")));
     }
