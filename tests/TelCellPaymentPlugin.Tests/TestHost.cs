@@ -1,11 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.InMemoryHost;
 using Brarovo.Front.Api.TelCellPaymentPlugin;
+using TelCellService;
 
 namespace TelCellPaymentPlugin.Tests
 {
@@ -36,6 +38,26 @@ namespace TelCellPaymentPlugin.Tests
                 _ = Host;
                 return plugin.Value;
             }
+        }
+
+        public const int ServicePort = 18631;
+
+        private static readonly Lazy<InvoiceService> service = new Lazy<InvoiceService>(() =>
+        {
+            var started = new InvoiceService(ServicePort, "shop-1", "key-1");
+            started.Start();
+            return started;
+        });
+
+        /// <summary>The invoice service stand-in on 127.0.0.1, where the tests' App.config points the uploader.</summary>
+        public static InvoiceService Service => service.Value;
+
+        /// <summary>The guest's wallet brings an invoice (a printed QR's text, or "issuer_id=...") to a state.</summary>
+        public static string Guest(string invoice, string state)
+        {
+            _ = Service;
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+                return client.UploadString($"http://127.0.0.1:{ServicePort}/guest?state={state}", invoice);
         }
 
         public static string Md5(string text) =>
