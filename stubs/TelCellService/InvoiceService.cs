@@ -66,9 +66,16 @@ namespace TelCellService
                 }
 
                 byte[] body = Encoding.UTF8.GetBytes(answer);
-                context.Response.ContentType = "text/plain; charset=utf-8";
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
+                try
+                {
+                    context.Response.ContentType = "text/plain; charset=utf-8";
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The listener has already answered this request itself (a POST without a length).
+                }
             }
         }
 
