@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.InMemoryHost;
 using Brarovo.Front.Api.TelCellPaymentPlugin;
@@ -59,6 +61,27 @@ namespace TelCellPaymentPlugin.Tests
             using (var client = new WebClient { Encoding = Encoding.UTF8 })
                 return client.UploadString($"http://127.0.0.1:{ServicePort}/guest?state={state}", invoice);
         }
+
+        /// <summary>The processor the plug-in created for the host to register.</summary>
+        public static TelCellPaymentProcessor Processor =>
+            (TelCellPaymentProcessor)Plugin.GetType().GetProperty("telCellPaymentProcessor", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Plugin);
+
+        /// <summary>Calls one of the plug-in's handlers by its own name, as the host's notification would.</summary>
+        public static object Handle(string handler, params object[] args) =>
+            Plugin.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Plugin, args);
+
+        /// <summary>An order in Bill state holding a buyer's invoice that the service keeps in NEW, as the payment window sends it.</summary>
+        public static Order OrderWithBuyersInvoice(int number, decimal sum)
+        {
+            Order order = Host.AddOrder(number, sum, OrderStatus.Bill);
+            order.GenerateQrData(-1, "37499000000", true);
+            new TelCellUploader().GetPaymentBillStatusResponse(order.ExistsTelCellDataToOrder(), EnumTelCellSending.PayByClientQr);
+            return order;
+        }
+
+        /// <summary>The service's state of an invoice.</summary>
+        public static EnumTelCellState? StateAtService(QrCodeDataClass data) =>
+            new TelCellUploader().GetPaymentBillStatusResponse(data, EnumTelCellSending.Bill).Context?.Status;
 
         public static string Md5(string text) =>
             string.Concat(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(text)).Select(b => b.ToString("x2")));
