@@ -67,37 +67,17 @@ namespace Brarovo.Front.Api
     public interface INotificationService
     {
         IObservable<(IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext)> NavigatingToPaymentScreen { get; }
-        BillChequePrintingNotification BillChequePrinting { get; }
+        IBillChequePrintingNotification BillChequePrinting { get; }
         IObservable<(IOrder, IUser)> OrderBillCancelled { get; }
         IObservable<EntityChangedEventArgs<IOrder>> OrderChanged { get; }
         IObservable<IScreen> ScreenChanged { get; }
         IObservable<(IOrder, IUser)> BeforeDeleteOrder { get; }
     }
 
-    /// <summary>Bill printing: each handler adds its part to the printed bill.</summary>
-    public sealed class BillChequePrintingNotification
+    /// <summary>Bill printing: each handler returns its part of the printed bill.</summary>
+    public interface IBillChequePrintingNotification
     {
-        private readonly List<Func<Guid, BillCheque>> handlers = new List<Func<Guid, BillCheque>>();
-
-        public IDisposable Subscribe(Func<Guid, BillCheque> handler)
-        {
-            lock (handlers) handlers.Add(handler);
-            return new Disposable(() => { lock (handlers) handlers.Remove(handler); });
-        }
-
-        public IReadOnlyList<BillCheque> Raise(Guid orderId)
-        {
-            List<Func<Guid, BillCheque>> current;
-            lock (handlers) current = new List<Func<Guid, BillCheque>>(handlers);
-            return current.ConvertAll(h => h(orderId));
-        }
-
-        private sealed class Disposable : IDisposable
-        {
-            private Action action;
-            public Disposable(Action action) { this.action = action; }
-            public void Dispose() { action?.Invoke(); action = null; }
-        }
+        IDisposable Subscribe(Func<Guid, BillCheque> handler);
     }
 
     public interface IPaymentProcessor : IDisposable

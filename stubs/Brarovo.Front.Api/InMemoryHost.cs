@@ -111,7 +111,7 @@ namespace Brarovo.Front.Api.InMemoryHost
             Check(credentials);
             var item = new PaymentItem
             {
-                Type = paymentType, Sum = sum, IsExternal = true, CustomData = additionalData?.CustomData,
+                Type = paymentType, Sum = sum, CustomData = additionalData?.CustomData,
                 Status = isProcessed ? PaymentStatus.Processed : PaymentStatus.Added
             };
             lock (sync) Find(order.Id).PaymentList.Add(item);
@@ -174,7 +174,7 @@ namespace Brarovo.Front.Api.InMemoryHost
 
         public IObservable<(IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext)> NavigatingToPaymentScreen =>
             Observable.Never<(IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext)>();
-        public BillChequePrintingNotification BillChequePrinting { get; } = new BillChequePrintingNotification();
+        public IBillChequePrintingNotification BillChequePrinting { get; } = new NoBillChequePrinting();
         public IObservable<(IOrder, IUser)> OrderBillCancelled => Observable.Never<(IOrder, IUser)>();
         public IObservable<EntityChangedEventArgs<IOrder>> OrderChanged => Observable.Never<EntityChangedEventArgs<IOrder>>();
         public IObservable<IScreen> ScreenChanged => Observable.Never<IScreen>();
@@ -199,6 +199,12 @@ namespace Brarovo.Front.Api.InMemoryHost
         {
             public Credentials(FrontHost host) { Host = host; }
             public FrontHost Host { get; }
+        }
+
+        /// <summary>This host prints no bills, as its other notifications never fire.</summary>
+        private sealed class NoBillChequePrinting : IBillChequePrintingNotification
+        {
+            public IDisposable Subscribe(Func<Guid, BillCheque> handler) => System.Reactive.Disposables.Disposable.Empty;
         }
 
         private sealed class SubmittedEntities : ISubmittedEntities
@@ -281,7 +287,6 @@ namespace Brarovo.Front.Api.InMemoryHost
         public decimal Sum { get; set; }
         public bool IsPrepay { get; set; }
         public PaymentStatus Status { get; set; }
-        public bool IsExternal { get; set; }
         public string CustomData { get; set; }
     }
 
