@@ -276,7 +276,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 
             IEditSession session = PluginContext.Operations.CreateEditSession();
             session.AddOrderExternalData(QrCodeDataKey, JsonConvert.SerializeObject(qrData), order);
-            PluginContext.Operations.SubmitChanges(PluginHelpers.GetDefaultCredentials(PluginContext.Operations), session);
+            PluginContext.Operations.SubmitChanges(session);
             return qrData.QrCode;
         }
 
@@ -294,7 +294,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             {
                 IEditSession session = PluginContext.Operations.CreateEditSession();
                 session.DeleteOrderExternalData(QrCodeDataKey, order);
-                PluginContext.Operations.SubmitChanges(PluginHelpers.GetDefaultCredentials(PluginContext.Operations), session);
+                PluginContext.Operations.SubmitChanges(session);
             }
             return order.ExistsTelCellDataToOrder();
         }
