@@ -85,16 +85,12 @@ namespace TelCellPaymentPlugin.Tests
         [Fact]
         public void TimerPassSettlesOrdersInBillState()
         {
-            Order paid = TestHost.Host.AddOrder(311, 2100m, OrderStatus.Bill);
-            paid.GenerateQrData(-1);
-            TestHost.Guest(paid.ExistsTelCellDataToOrder().QrCode, "PAID");
+            Order paid = TestHost.PaidOrder(311, 2100m);
             Order unpaid = TestHost.OrderWithBuyersInvoice(312, 2200m);
             Order expired = TestHost.Host.AddOrder(313, 2300m, OrderStatus.Bill);
             expired.GenerateQrData(-1);
             Expire(expired);
-            Order onScreen = TestHost.Host.AddOrder(314, 2400m, OrderStatus.Bill);
-            onScreen.GenerateQrData(-1);
-            TestHost.Guest(onScreen.ExistsTelCellDataToOrder().QrCode, "PAID");
+            Order onScreen = TestHost.PaidOrder(314, 2400m);
 
             TestHost.Handle("ScreenChangedSubscribe", new OrderEditScreen(onScreen));
             try

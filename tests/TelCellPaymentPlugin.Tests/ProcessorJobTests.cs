@@ -21,14 +21,6 @@ namespace TelCellPaymentPlugin.Tests
 
         private static Guid WalletTypeId => Plugin.PaymentType.Id;
 
-        private static Order PaidOrder(int number, decimal sum)
-        {
-            Order order = TestHost.Host.AddOrder(number, sum, OrderStatus.Bill);
-            order.GenerateQrData(-1);
-            TestHost.Guest(order.ExistsTelCellDataToOrder().QrCode, "PAID");
-            return order;
-        }
-
         [Fact]
         public void CollectDataRefusesASecondWalletPaymentAndMarksThePaymentNotSilent()
         {
@@ -56,7 +48,7 @@ namespace TelCellPaymentPlugin.Tests
         [Fact]
         public void PaySilentlyMovesTheInvoiceDataToRollbackData()
         {
-            Order order = PaidOrder(202, 700m);
+            Order order = TestHost.PaidOrder(202, 700m);
             QrCodeDataClass data = order.ExistsTelCellDataToOrder();
             var context = new PaymentDataContext();
 
@@ -69,7 +61,7 @@ namespace TelCellPaymentPlugin.Tests
         [Fact]
         public void RefundCancelsThePaidInvoiceAndClearsTheOrder()
         {
-            Order order = PaidOrder(203, 800m);
+            Order order = TestHost.PaidOrder(203, 800m);
             QrCodeDataClass data = order.ExistsTelCellDataToOrder();
             var context = new PaymentDataContext { RollbackData = JsonConvert.SerializeObject(data) };
 
@@ -98,14 +90,14 @@ namespace TelCellPaymentPlugin.Tests
         [Fact]
         public void EmergencyCancelCancelsTheInvoiceAndKeepsTheOrdersData()
         {
-            Order silent = PaidOrder(205, 900m);
+            Order silent = TestHost.PaidOrder(205, 900m);
             QrCodeDataClass silentData = silent.ExistsTelCellDataToOrder();
             Processor.EmergencyCancelPaymentSilently(900m, silent.Id, WalletTypeId, Guid.NewGuid(), null, null, new ReceiptPrinter(),
                 new PaymentDataContext { RollbackData = JsonConvert.SerializeObject(silentData) });
             Assert.Equal(EnumTelCellState.CANCELLED, TestHost.StateAtService(silentData));
             Assert.NotNull(silent.ExistsTelCellDataToOrder());
 
-            Order withUi = PaidOrder(206, 950m);
+            Order withUi = TestHost.PaidOrder(206, 950m);
             QrCodeDataClass data = withUi.ExistsTelCellDataToOrder();
             var viewManager = new ViewManager();
             Processor.EmergencyCancelPayment(950m, withUi.Id, WalletTypeId, Guid.NewGuid(), null, null, new ReceiptPrinter(), viewManager,

@@ -70,6 +70,15 @@ namespace TelCellPaymentPlugin.Tests
         public static object Handle(string handler, params object[] args) =>
             Plugin.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Plugin, args);
 
+        /// <summary>An order in Bill state whose printed invoice the guest has paid.</summary>
+        public static Order PaidOrder(int number, decimal sum)
+        {
+            Order order = Host.AddOrder(number, sum, OrderStatus.Bill);
+            order.GenerateQrData(-1);
+            Guest(order.ExistsTelCellDataToOrder().QrCode, "PAID");
+            return order;
+        }
+
         /// <summary>An order in Bill state holding a buyer's invoice that the service keeps in NEW, as the payment window sends it.</summary>
         public static Order OrderWithBuyersInvoice(int number, decimal sum)
         {

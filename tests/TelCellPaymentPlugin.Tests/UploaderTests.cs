@@ -17,10 +17,7 @@ namespace TelCellPaymentPlugin.Tests
         [Fact]
         public void StatusOfAPaidInvoiceCarriesThePaidSum()
         {
-            var order = TestHost.Host.AddOrder(51, 3200m, OrderStatus.Bill);
-            order.GenerateQrData(-1);
-            QrCodeDataClass data = order.ExistsTelCellDataToOrder();
-            TestHost.Guest(data.QrCode, "PAID");
+            QrCodeDataClass data = TestHost.PaidOrder(51, 3200m).ExistsTelCellDataToOrder();
 
             var response = new TelCellUploader().GetPaymentBillStatusResponse(data, EnumTelCellSending.Bill);
 
