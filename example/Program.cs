@@ -14,8 +14,8 @@ namespace Example
             var host = new FrontHost(dataFolder, "<PLUGIN_PIN>").Install();
             host.AddPaymentType("Mobile wallet", PaymentTypeKind.External, "TelCell Payment");
 
-            // Not disposed: Dispose shuts the plug-in's WPF dispatcher, which is not started here.
-            new Brarovo.Front.Api.TelCellPaymentPlugin.TelCellPaymentPlugin();
+            // Disposed as the host disposes a plug-in it unloads.
+            new Brarovo.Front.Api.TelCellPaymentPlugin.TelCellPaymentPlugin().Dispose();
 
             Console.WriteLine($"Host log: {host.Log.Lines.Count} lines; data folder {dataFolder}:");
             foreach (string file in Directory.GetFiles(dataFolder))

@@ -53,6 +53,8 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
         private TelCellPaymentProcessor telCellPaymentProcessor { get; set; }
         private readonly object senderLock = new object();
         private volatile object _activityId = Guid.Empty;
+        private volatile bool paymentPaused;
+        private static bool uiDispatcherStarted;
 
         private Guid ActivityId
         {
@@ -63,9 +65,9 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
         public TelCellPaymentPlugin()
         {
             ServicePointManager.Expect100Continue = true;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-            PluginContext.Log.Info($@"Old SecurityProtocol enabled.");
+            PluginContext.Log.Info($@"TLS 1.2 SecurityProtocol enabled.");
 
             PluginContext.Log.Info("Running queue");
 
@@ -79,10 +81,10 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                 subscriptions = new CompositeDisposable
                 {
                     ObservableEventsHelpers.TimerBlockerChanged.Subscribe(MyTaskStop),
-                    uploader,
-                    PluginContext.Operations.RegisterPaymentSystem(telCellPaymentProcessor, false),
-                    PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(NavigatingToPaymentScreenSubscribe)
+                    uploader
                 };
+                subscriptions.Add(PluginContext.Operations.RegisterPaymentSystem(telCellPaymentProcessor, false));
+                subscriptions.Add(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(NavigatingToPaymentScreenSubscribe));
 
                 if (Settings.Default.BillChequeEnable)
                 {
@@ -140,6 +142,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 
         private void MyTaskStop(bool paused)
         {
+            paymentPaused = paused;
             if (paused)
             {
                 PluginHelpers.Debug(PluginContext.Log, $@"MyTaskStop : paused");
@@ -222,8 +225,6 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                                             }
                                             break;
                                         case EnumTelCellState.FAILED:
-                                        case EnumTelCellState.NEW:
-                                        case EnumTelCellState.PAYWAIT:
                                         case EnumTelCellState.TIMEOUT:
                                             {
                                                 // Нужно отменить чек в системе
@@ -281,7 +282,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                 MyTask();
             }
 
-            sendingQueueTimer.Change(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30)); // Запустить таймер
+            if (!paymentPaused) sendingQueueTimer.Change(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30)); // Запустить таймер, если оплата его не остановила
             PluginHelpers.Debug(PluginContext.Log, "GetPaymentStatusQueue :: sendingQueueTimer restarted.");
         }
 
@@ -362,8 +363,9 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                PluginContext.Log.Error("NavigatingToPaymentScreenSubscribe (Exception)", ex);
             }
         }
 
@@ -453,7 +455,9 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
         public void Dispose()
         {
             subscriptions?.Dispose();
-            ShutdownUiDispatcher();
+            sendingQueueTimer?.Dispose();
+            // Only the dispatcher this plug-in started is shut down, never the host's own.
+            if (uiDispatcherStarted) ShutdownUiDispatcher();
         }
 
         private static void InitializeUiDispatcher()
@@ -483,6 +487,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                 uiThread.Start();
 
                 uiThreadStartedSignal.WaitOne();
+                uiDispatcherStarted = true;
             }
         }
         private static void ShutdownUiDispatcher()

@@ -109,8 +109,9 @@ namespace TelCellPaymentPlugin.Tests
             Assert.True(JsonConvert.DeserializeObject<PaymentAdditionalData>(prepay.CustomData).SilentPay);
             Assert.Null(paid.ExistsTelCellDataToOrder());
 
-            Assert.Equal(OrderStatus.New, unpaid.Status);
-            Assert.Null(unpaid.ExistsTelCellDataToOrder());
+            // An invoice the guest has not paid yet (NEW) keeps the bill until it expires.
+            Assert.Equal(OrderStatus.Bill, unpaid.Status);
+            Assert.NotNull(unpaid.ExistsTelCellDataToOrder());
 
             Assert.Equal(OrderStatus.New, expired.Status);
             Assert.Contains("Заказ № 313 пречек отменен по таймауту.", TestHost.Host.WarningMessages);

@@ -19,6 +19,9 @@ namespace TelCellPaymentPlugin.Tests
             Assert.True(File.Exists(Path.Combine(folder, "telcellqueue_006.sdf")));
             Assert.Contains(TestHost.Host.Log.Lines, l => l.Contains("[WARN]") && l.Contains("No licence"));
             Assert.NotNull(PluginHelpers.Config);
+
+            // Disposed after the refused licence: no UI dispatcher of its own to shut down.
+            new Brarovo.Front.Api.TelCellPaymentPlugin.TelCellPaymentPlugin().Dispose();
         }
 
         [Fact]
