@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Brarovo.Front.Api.TelCellPaymentPlugin;
+using Brarovo.Front.Api.TelCellPaymentPlugin.Json;
 using Xunit;
 
 namespace TelCellPaymentPlugin.Tests
@@ -34,6 +35,13 @@ namespace TelCellPaymentPlugin.Tests
             PluginHelpers.DBQueue.AddInQueue(orderId, EnumTelCellSending.Bill);
             Assert.True(PluginHelpers.DBQueue.FindOrderInQueue(orderId));
             Assert.Contains(PluginHelpers.DBQueue.GetQueueNew(), q => q.OrderId == orderId && q.RequestString.Contains("check_bill:issuer"));
+
+            // No answer stored yet, then the stored answer and its counter.
+            Assert.Null(PluginHelpers.DBQueue.GetLastResponse(orderId).Item1.Context);
+            PluginHelpers.DBQueue.UpdateLastResponse(orderId, new TelCellResponse { ErrorCode = "E0007" }, 3);
+            PluginHelpers.DBQueue.Refresh(System.Data.Linq.RefreshMode.OverwriteCurrentValues, PluginHelpers.DBQueue.Queue);
+            var (response, counter) = PluginHelpers.DBQueue.GetLastResponse(orderId);
+            Assert.Equal(("E0007", 3), (response.ErrorCode, counter));
 
             PluginHelpers.DBQueue.ChangeStatus(orderId, EnumTelCellSendingState.Finished);
             Assert.False(PluginHelpers.DBQueue.FindOrderInQueue(orderId));

@@ -43,7 +43,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
             return ExecuteDatabaseOperation(() =>
             {
                 Queue query = _instance.Queue.FirstOrDefault(o => o.OrderId == orderId);
-                if (query != null)
+                if (query?.Response != null)
                 {
                     TelCellResponse response =
                         JsonConvert.DeserializeObject<TelCellResponse>(Encoding.UTF8.GetString(query.Response.ToArray()));
@@ -65,6 +65,8 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
                 }
 
                 q.Response = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(lastResponse));
+                q.Counter = count;
+                _instance.SubmitChanges();
             });
         }
 
@@ -116,12 +118,12 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
                 {
                     if (order == null)
                     {
-                        throw new ArgumentNullException("Notfound order.");
+                        throw new ArgumentNullException(nameof(orderId), "Notfound order.");
                     }
 
                     if (order?.Invoice == null)
                     {
-                        throw new ArgumentNullException("Invoice not found in order.");
+                        throw new ArgumentNullException(nameof(orderId), "Invoice not found in order.");
                     }
                 }
                 
@@ -261,7 +263,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
                 q.State = (int) type;
                 if (dt != null)
                 {
-                    q.Timeout = DateTime.Now.AddHours(1);
+                    q.Timeout = dt.Value;
                 }
 
                 _instance.SubmitChanges();
