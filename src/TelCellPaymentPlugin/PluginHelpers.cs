@@ -78,7 +78,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                 TimeoutQueueSec = Settings.Default.TimeoutQueueSec,
                 TimeoutBetweenAttemptsSec = Settings.Default.TimeoutBetweenAttemptsSec,
                 TimeoutRequestSec = Settings.Default.TimeoutRequestSec,
-                PrechequeTimeOutMin = Settings.Default.TimeoutQueueSec,
+                PrechequeTimeOutMin = Settings.Default.PrechequeTimeOutMin,
                 DebugMode = Settings.Default.DebugMode,
                 NumberOfAttempts = Settings.Default.NumberOfAttempts,
                 RestaurantMode = Settings.Default.RestaurantMode,

@@ -112,7 +112,8 @@ namespace TelCellPaymentPlugin.Tests
             Assert.Equal(order.Id, data.OrderId);
             Assert.Equal(41, data.OrderNumber);
             Assert.False(data.IsClientQr);
-            Assert.True(data.ExpiriedDate > DateTime.Now);
+            // Valid for the invoice lifetime in minutes (30), whatever the queue timeout in seconds.
+            Assert.InRange(data.ExpiriedDate.Value, DateTime.Now.AddMinutes(29), DateTime.Now.AddMinutes(30));
             string qrIssuer = QueryPairs(qr).Single(p => p.Key == "issuer_id").Value;
             foreach (string request in new[] { data.RequestBillString, data.RequestClearString, data.RequestCancelString })
                 Assert.Equal(qrIssuer, JsonConvert.DeserializeObject<Dictionary<string, string>>(request)["issuer_id"]);

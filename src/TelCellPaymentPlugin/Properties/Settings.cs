@@ -50,10 +50,15 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin.Properties
         [global::System.Configuration.DefaultSettingValueAttribute("10")]
         public int NumberOfAttempts => (int)this["NumberOfAttempts"];
 
-        /// <summary>Время жизни счета</summary>
+        /// <summary>Таймаут очереди, сек.</summary>
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("30")]
         public int TimeoutQueueSec => (int)this["TimeoutQueueSec"];
+
+        /// <summary>Время жизни счета (пречека), мин.</summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("30")]
+        public int PrechequeTimeOutMin => (int)this["PrechequeTimeOutMin"];
 
         /// <summary>Пауза между попытками, сек.</summary>
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
