@@ -212,12 +212,8 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 
             if (item == null)
             {
-                if(order.ResultSum == 0)
-                {
-                    PluginContext.Log.InfoFormat("Delete type {0}", item.Type.Name);
-                    editSession.DeletePaymentItem(item, order);
-                }
-                else
+                // Нет оплаты этого типа: удалять нечего, добавляем только при ненулевой сумме заказа
+                if(order.ResultSum != 0)
                 {
                     editSession.AddPaymentItem(res.Context.PaidSum, null, TelCellPaymentPlugin.PaymentType, order); 
                 }
@@ -226,8 +222,8 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             }
             else
             {
-                PluginContext.Log.InfoFormat("add type {0}", paymentItem.Type.Name);
-                editSession.ChangePaymentItemSum(res.Context.PaidSum, res.Context.PaidSum, res.Context.PaidSum, paymentItem, order);
+                PluginContext.Log.InfoFormat("add type {0}", item.Type.Name);
+                editSession.ChangePaymentItemSum(res.Context.PaidSum, res.Context.PaidSum, res.Context.PaidSum, item, order);
                 editSession.AddOrderExternalData("TelCellRollBack", JsonConvert.SerializeObject(res), order);
                 operationService.SubmitChanges(operationService.GetCredentials(), editSession);
             }

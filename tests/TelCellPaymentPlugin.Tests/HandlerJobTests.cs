@@ -142,6 +142,21 @@ namespace TelCellPaymentPlugin.Tests
             Assert.Same(prepay, prepaid.PaymentList.Single());
         }
 
+        [Fact]
+        public void SetTypeChangesTheWalletPaymentOrAddsNoneToAnOrderWithNothingToPay()
+        {
+            var paid = new Brarovo.Front.Api.TelCellPaymentPlugin.Json.TelCellResponse { Context = new Brarovo.Front.Api.TelCellPaymentPlugin.Json.TelCellResponseContext { PaidSum = 700m } };
+            Order order = TestHost.Host.AddOrder(323, 700m, OrderStatus.Bill);
+            order.PaymentList.Add(new PaymentItem { Type = Plugin.PaymentType, Sum = 100m });
+            TelCellExtensions.SetType(TestHost.Host, null, order, paid);
+            Assert.Equal(700m, order.PaymentList.Single().Sum);
+
+            Order settled = TestHost.Host.AddOrder(324, 0m, OrderStatus.Bill);
+            TelCellExtensions.SetType(TestHost.Host, null, settled, paid);
+            Assert.Empty(settled.PaymentList);
+            Assert.Equal("TelCellRollBack", settled.ExternalData.Keys.Single());
+        }
+
         private static void Navigate(Order order) =>
             TestHost.Handle("NavigatingToPaymentScreenSubscribe",
                 ((IOrder)order, (Brarovo.Front.Api.Data.Organization.IPointOfSale)null, (Brarovo.Front.Api.IOperationService)TestHost.Host,
