@@ -47,9 +47,9 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 				.AddHeader("User-Agent", PluginHelpers.PluginName);
 
 			// The payload is a flat JSON object of strings, and each pair becomes one query
-			// parameter on the POST; the body is left empty.
+			// parameter on the POST; the body is left empty. An empty payload adds none.
 			Dictionary<string, string> items = JsonConvert.DeserializeObject<Dictionary<string, string>>(payloadString);
-			foreach (var item in items)
+			foreach (var item in items ?? new Dictionary<string, string>())
 			{
 				restRequest.AddQueryParameter(item.Key, item.Value, false);
 			}
@@ -115,7 +115,10 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 						ObservableEventsHelpers.DisplayNotifyPublish?.Invoke("Ожидание оплаченного счета в системе...");
 						break;
 					}
-					PluginContext.Log.Error(telCellResponse.ErrorCode + " / " + telCellResponse.ErrorDescription);
+					if (!string.IsNullOrEmpty(telCellResponse.ErrorCode))
+					{
+						PluginContext.Log.Error(telCellResponse.ErrorCode + " / " + telCellResponse.ErrorDescription);
+					}
 					// A successful HTTP reply with no context and no error code is given I0001, so
 					// callers can tell it apart from a usable status.
 					if (telCellResponse.Context == null && string.IsNullOrEmpty(telCellResponse?.ErrorCode ?? string.Empty))

@@ -41,6 +41,10 @@ namespace TelCellPaymentPlugin.Tests
                 Assert.Null(response.Context);
             }
             Assert.Contains("Ожидание оплаченного счета в системе...", messages);
+
+            // An empty request string still gets the service's answer.
+            var empty = new TelCellUploader().GetPaymentBillStatusResponse(new QrCodeDataClass { RequestBillString = "" }, EnumTelCellSending.Bill);
+            Assert.Equal("E0001", empty.ErrorCode);
         }
 
         [Fact]
