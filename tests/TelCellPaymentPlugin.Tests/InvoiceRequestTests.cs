@@ -38,6 +38,10 @@ namespace TelCellPaymentPlugin.Tests
             Assert.Equal(printed.IssuerId, values["issuer_id"]);
             Assert.Equal("20261218123000", values["valid_time"]);
             Assert.Equal(TestHost.Md5("key-1" + "shop-1" + "51" + "1500" + Base64("Anna") + "20261218123000" + printed.IssuerId), values["checksum"]);
+            // Without a buyer the JSON form carries the valid time its checksum was made with.
+            var printedJson = JsonConvert.DeserializeObject<Dictionary<string, string>>(printed.ToClientQrPaymentString());
+            Assert.Equal("20261218123000", printedJson["valid_time"]);
+            Assert.False(printedJson.ContainsKey("valid_days"));
 
             var forBuyer = new NewBill(orderId, 1500m, "Anna", DateTime.Now, "2", "51", "37499000000");
             var json = JsonConvert.DeserializeObject<Dictionary<string, string>>(forBuyer.ToClientQrPaymentString());

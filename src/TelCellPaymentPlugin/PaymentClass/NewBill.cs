@@ -130,7 +130,9 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin.PaymentClass
                    String.Concat("\"issuer_id\":\"", HttpUtility.UrlEncode(this.IssuerId), "\",", Environment.NewLine) +
                    String.Concat("\"sum\":\"", this.Sum, "\",", Environment.NewLine) +
                    String.Concat("\"currency\":\"", this.Currency, "\",", Environment.NewLine) +
-                   String.Concat("\"valid_days\":\"", this.ValidDays, "\",", Environment.NewLine) +
+                   (string.IsNullOrEmpty(this.Buyer)
+                       ? String.Concat("\"valid_time\":\"", this.ValidTime, "\",", Environment.NewLine)
+                       : String.Concat("\"valid_days\":\"", this.ValidDays, "\",", Environment.NewLine)) +
                    String.Concat("\"checksum\":\"", this.CheckSum, "\"", Environment.NewLine) +
                    "}";
         }
