@@ -164,7 +164,8 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             ObservableEventsHelpers.DisplayNotifyPublish?.Invoke(Front.Api.TelCellPaymentPlugin.Resources.Language.GetPaymentBillStatusResponse_SendRequestToHost);
             bool isFinished = false;
             int iCntr = 0;
-            while (true)
+            // Закрытие окна отменяет опрос
+            while (!token.IsCancellationRequested)
             {
                 var telCellResponse = uploader.GetPaymentBillStatusResponse(qrCode, action);
 
@@ -194,6 +195,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                             case EnumTelCellState.CANCELLED:
                             case EnumTelCellState.CANCELLED_FOR_REPEAT:
                                 this.ReturnStatus = ReturnStatus.Failed;
+                                isFinished = true;
                                 break;
                         }
                     } else
@@ -237,6 +239,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
         private void CcvWindow_OnClosing(object sender, CancelEventArgs e)
         {
             PluginHelpers.Debug(PluginContext.Log, "PaymentWindow.OnClosing :: started");
+            _ct.Cancel();
             subscriptions?.Dispose();
             PluginHelpers.Debug(PluginContext.Log, "PaymentWindow.OnClosing :: finished");
         }
