@@ -274,7 +274,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
         private void GetPaymentStatusQueue(object state)
         {
             PluginHelpers.Debug(PluginContext.Log, "GetPaymentStatusQueue :: sendingQueueTimer paused.");
-            sendingQueueTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan); // Пауза таймера
+            sendingQueueTimer?.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan); // Пауза таймера
 
             // Проверка состояния счета
             lock (senderLock)
@@ -282,7 +282,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                 MyTask();
             }
 
-            if (!paymentPaused) sendingQueueTimer.Change(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30)); // Запустить таймер, если оплата его не остановила
+            if (!paymentPaused) sendingQueueTimer?.Change(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30)); // Запустить таймер, если оплата его не остановила
             PluginHelpers.Debug(PluginContext.Log, "GetPaymentStatusQueue :: sendingQueueTimer restarted.");
         }
 
@@ -456,6 +456,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
         {
             subscriptions?.Dispose();
             sendingQueueTimer?.Dispose();
+            sendingQueueTimer = null; // Проход, который еще идет, больше не трогает таймер
             // Only the dispatcher this plug-in started is shut down, never the host's own.
             if (uiDispatcherStarted) ShutdownUiDispatcher();
         }
