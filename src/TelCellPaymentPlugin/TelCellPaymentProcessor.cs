@@ -42,11 +42,11 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 
 		public string PaymentSystemName => PluginHelpers.PaymentSystemName;
 
-		private readonly Func<TelCellMenu, string> menuSelect = (TelCellMenu item) => item.Name;
+		private readonly Func<TelCellMenu, string> menuSelect = item => item.Name;
 
-		public TelCellPaymentProcessor(TelCellUploader _uploader)
+		public TelCellPaymentProcessor(TelCellUploader uploader)
 		{
-			uploader = _uploader;
+			this.uploader = uploader;
 		}
 
 		public void Dispose()
@@ -59,8 +59,8 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 		/// </summary>
 		public void CollectData(Guid orderId, Guid paymentTypeId, IUser cashier, IReceiptPrinter printer, UI.IViewManager viewManager, IPaymentDataContext context)
 		{
-			IOrder orderById = PluginContext.Operations.TryGetOrderById(orderId);
-			if (orderById.Payments.Any((IPaymentItem x) => x.Type.Id == TelCellPaymentPlugin.PaymentType.Id))
+			IOrder order = PluginContext.Operations.TryGetOrderById(orderId);
+			if (order.Payments.Any(x => x.Type.Id == TelCellPaymentPlugin.PaymentType.Id))
 			{
 				throw new PaymentActionFailedException(string.Format(Language.TelCellPaymentProcessor_CollectData_PaymentAlreadyRegistredInOrder, PaymentSystemName));
 			}
@@ -95,7 +95,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 					throw new PaymentActionFailedException(Language.TelCellPaymentProcessor_CollectData_PaymentValueNotSelected);
 				}
 			}
-			string text = string.Empty;
+			string qrText = string.Empty;
 			bool printQr = false;
 			// Raised here and lowered again on every way out of Pay, so the background check resumes.
 			ObservableEventsHelpers.TimerBlockerPublish?.Invoke(true);
@@ -108,13 +108,11 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 					// Both a scanned barcode and typed text are accepted as the guest's code; an empty
 					// result aborts before any invoice data is generated.
 					IInputDialogResult inputDialogResult = viewManager.ShowExtendedKeyboardDialog(PaymentSystemName, string.Empty, false, 20, false, false, false, true);
-					BarcodeInputDialogResult barcodeInputDialogResult = inputDialogResult as BarcodeInputDialogResult;
-					if (barcodeInputDialogResult != null)
+					if (inputDialogResult is BarcodeInputDialogResult barcodeInputDialogResult)
 					{
 						buyerCode = barcodeInputDialogResult.Barcode;
 					}
-					StringInputDialogResult stringInputDialogResult = inputDialogResult as StringInputDialogResult;
-					if (stringInputDialogResult != null)
+					if (inputDialogResult is StringInputDialogResult stringInputDialogResult)
 					{
 						buyerCode = stringInputDialogResult.Result;
 					}
@@ -147,56 +145,54 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 							// existing code.
 							if (qrCodeDataClass.ExpiriedDate.Value < DateTime.Now)
 							{
-								text = order.GenerateQrData(sum);
+								qrText = order.GenerateQrData(sum);
 								printQr = true;
 							}
 							else if (sum == qrCodeDataClass.ResultSum)
 							{
 								printQr = viewManager.ShowYesNoPopup(PluginHelpers.PaymentSystemName, Language.TelCellPaymentProcessor_Pay_PrintQrAgain);
-								text = qrCodeDataClass.QrCode;
+								qrText = qrCodeDataClass.QrCode;
 							}
 							else
 							{
-								text = order.GenerateQrData(sum);
+								qrText = order.GenerateQrData(sum);
 								printQr = true;
 							}
 						}
 						else
 						{
-							text = order.GenerateQrData(sum);
+							qrText = order.GenerateQrData(sum);
 							printQr = true;
 						}
 					}
 					else
 					{
-						text = order.GenerateQrData(sum);
+						qrText = order.GenerateQrData(sum);
 						printQr = true;
 					}
 					if (printQr)
 					{
 						// The slip carries the configured message and the QR text in the printer's
 						// markup, ending with the np element.
-						XElement doc = new XElement("doc", new XElement("center", Settings.Default.TelCellMessage, new XElement("qrcode", new XAttribute("size", PluginHelpers.GetQrSize()), new XAttribute("correction", PluginHelpers.GetQrCorrection()), text), new XElement("np")));
+						XElement doc = new XElement("doc", new XElement("center", Settings.Default.TelCellMessage, new XElement("qrcode", new XAttribute("size", PluginHelpers.GetQrSize()), new XAttribute("correction", PluginHelpers.GetQrCorrection()), qrText), new XElement("np")));
 						PluginHelpers.Debug(PluginContext.Log, doc.InnerXML());
-						ReceiptSlip value = new ReceiptSlip
+						printer.Print(new ReceiptSlip
 						{
 							Doc = doc
-						};
-						printer.Print(value);
+						});
 					}
 				}
 				CancellationTokenSource cts = new CancellationTokenSource();
 				PaymentWindow paymentWindow = null;
-				_ = cts.Token;
 				PluginHelpers.Debug(PluginContext.Log, "Pay  :: external screen started");
 				// Read after GenerateQrData so the window gets the invoice data created above.
 				QrCodeDataClass orderExistData = order.ExistsTelCellDataToOrder();
 				PluginHelpers.Debug(PluginContext.Log, "Pay  :: ExternalData : " + JsonConvert.SerializeObject(orderExistData));
 				// The window must be shown on the WPF dispatcher thread; Wait blocks Pay until the
 				// dialog closes, so the result is known before the status is checked.
-				Task task = new Task(delegate
+				Task task = new Task(() =>
 				{
-					Application.Current.Dispatcher.Invoke(delegate
+					Application.Current.Dispatcher.Invoke(() =>
 					{
 						try
 						{
@@ -204,9 +200,9 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 							paymentWindow.ShowDialog();
 							cts.Cancel();
 						}
-						catch (Exception ex2)
+						catch (Exception ex)
 						{
-							PluginContext.Log.Info(ex2.ToString());
+							PluginContext.Log.Info(ex.ToString());
 						}
 					});
 				});
@@ -231,27 +227,27 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 
 		public void EmergencyCancelPayment(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, UI.IViewManager viewManager, IPaymentDataContext context)
 		{
-			IOrder orderById = PluginContext.Operations.GetOrderById(orderId.Value);
-			PluginContext.Log.Info($"EmergencyCancelPayment :: Order #{orderById.Number} ({orderById.Id}) started.");
+			IOrder order = PluginContext.Operations.GetOrderById(orderId.Value);
+			PluginContext.Log.Info($"EmergencyCancelPayment :: Order #{order.Number} ({order.Id}) started.");
 			if (TelCellReturnPayment(context, viewManager) == ReturnStatus.Failed)
 			{
 				throw new PaymentActionFailedException(Language.EmergencyCancelPayment_ReturnCantBeCompleted);
 			}
-			PluginContext.Log.Info($"EmergencyCancelPayment :: Order #{orderById.Number} ({orderById.Id}) finished.");
+			PluginContext.Log.Info($"EmergencyCancelPayment :: Order #{order.Number} ({order.Id}) finished.");
 		}
 
 		public void ReturnPayment(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, UI.IViewManager viewManager, IPaymentDataContext context)
 		{
-			IOrder orderById = PluginContext.Operations.GetOrderById(orderId.Value);
-			PluginContext.Log.Info($"ReturnPayment :: Order #{orderById.Number} ({orderById.Id}) started.");
+			IOrder order = PluginContext.Operations.GetOrderById(orderId.Value);
+			PluginContext.Log.Info($"ReturnPayment :: Order #{order.Number} ({order.Id}) started.");
 			if (TelCellReturnPayment(context, viewManager) == ReturnStatus.Failed)
 			{
 				throw new PaymentActionFailedException(Language.EmergencyCancelPayment_ReturnCantBeCompleted);
 			}
-			PluginContext.Log.Info($"ReturnPayment :: Order #{orderById.Number} ({orderById.Id}) finished.");
+			PluginContext.Log.Info($"ReturnPayment :: Order #{order.Number} ({order.Id}) finished.");
 			// Stored invoice data is removed only after a refund succeeds; a failed refund throws
 			// first and leaves it in the order.
-			orderById.DeleteTelCellDataFromOrder();
+			order.DeleteTelCellDataFromOrder();
 		}
 
 		public void OnPaymentAdded(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, IReceiptPrinter printer, UI.IViewManager viewManager, IPaymentDataContext context)
@@ -270,13 +266,13 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 
 		public void EmergencyCancelPaymentSilently(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IPaymentDataContext context)
 		{
-			IOrder orderById = PluginContext.Operations.GetOrderById(orderId.Value);
-			PluginContext.Log.Info($"EmergencyCancelPaymentSilently :: Order #{orderById.Number} ({orderById.Id}) started.");
+			IOrder order = PluginContext.Operations.GetOrderById(orderId.Value);
+			PluginContext.Log.Info($"EmergencyCancelPaymentSilently :: Order #{order.Number} ({order.Id}) started.");
 			if (TelCellReturnPayment(context) == ReturnStatus.Failed)
 			{
 				throw new PaymentActionFailedException(Language.EmergencyCancelPayment_ReturnCantBeCompleted);
 			}
-			PluginContext.Log.Info($"EmergencyCancelPaymentSilently :: Order #{orderById.Number} ({orderById.Id}) finished.");
+			PluginContext.Log.Info($"EmergencyCancelPaymentSilently :: Order #{order.Number} ({order.Id}) finished.");
 		}
 
 		/// <summary>
@@ -302,7 +298,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 		}
 
 		/// <summary>
-		/// Polls the cancel status until the service reports a state from 1 to 4. Each retry waits
+		/// Polls the cancel status until the service reports a state from REJECTED to FAILED. Each retry waits
 		/// 5 seconds and at most 42 requests are made, so about 3.5 minutes in the worst case.
 		/// Returns Failed if no such state ever arrives.
 		/// </summary>
@@ -329,36 +325,32 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 			{
 				// Status messages go to the progress bar only while this subscription is alive; it
 				// is disposed after the loop ends.
-				disposableBlock = ObservableEventsHelpers.DisplayNotifyChanged.Subscribe(delegate(string xstr)
-				{
-					vm.ChangeProgressBarMessage(xstr);
-				});
+				disposableBlock = ObservableEventsHelpers.DisplayNotifyChanged.Subscribe(message => vm.ChangeProgressBarMessage(message));
 			}
 			ReturnStatus result = ReturnStatus.Failed;
-			bool IsExit = false;
-			int num = 0;
+			bool isExit = false;
+			int attempt = 0;
 			while (true)
 			{
-				TelCellResponse paymentBillStatusResponse = uploader.GetPaymentBillStatusResponse(qrCodeDataClass, EnumTelCellSending.Cancel);
-				EnumTelCellState? status = paymentBillStatusResponse?.Context?.Status;
+				TelCellResponse response = uploader.GetPaymentBillStatusResponse(qrCodeDataClass, EnumTelCellSending.Cancel);
+				EnumTelCellState? status = response?.Context?.Status;
 				if (status.HasValue)
 				{
-					int state = (int)status.GetValueOrDefault();
-					if (state >= 1 && state <= 4)
+					if (status.Value >= EnumTelCellState.REJECTED && status.Value <= EnumTelCellState.FAILED)
 					{
 						result = ReturnStatus.Success;
-						IsExit = true;
+						isExit = true;
 					}
-					else if (status.GetValueOrDefault() == EnumTelCellState.CANCELLED_FOR_REPEAT)
+					else if (status.Value == EnumTelCellState.CANCELLED_FOR_REPEAT)
 					{
 						result = ReturnStatus.Failed;
 					}
 				}
-				if (IsExit || num > 40)
+				if (isExit || attempt > 40)
 				{
 					break;
 				}
-				num++;
+				attempt++;
 				// The wait is split in two so the progress message appears halfway through each
 				// 5-second pause.
 				Thread.Sleep(2500);
