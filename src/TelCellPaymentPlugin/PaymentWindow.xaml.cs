@@ -58,15 +58,15 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             action = EnumTelCellSending.Bill;
         }
 
-        public PaymentWindow(QrCodeDataClass q, TelCellUploader aU, EnumTelCellSending _action) : this()
+        public PaymentWindow(QrCodeDataClass qrCode, TelCellUploader uploader, EnumTelCellSending action) : this()
         {
             PluginHelpers.Debug(PluginContext.Log, "PaymentWindow.ctor_ext1 :: started");
-            uploader = aU;
-            qrCode = q;
+            this.uploader = uploader;
+            this.qrCode = qrCode;
 
-            subscriptions.Add(ObservableEventsHelpers.DisplayNotifyChanged.Subscribe(str => DisplayNotifyChangedSubscribe(str)));
+            subscriptions.Add(ObservableEventsHelpers.DisplayNotifyChanged.Subscribe(DisplayNotifyChangedSubscribe));
             PluginHelpers.Debug(PluginContext.Log, "PaymentWindow.ctor_ext1 :: finished");
-            action = _action;
+            this.action = action;
         }
 
         /// <summary>
@@ -114,10 +114,10 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             if (Properties.Settings.Default.ShowQrOnFront && string.IsNullOrEmpty(qrCode.BillData.Buyer))
             {
                 QRCodeGenerator qrGenerator = new QRCodeGenerator();
-                QRCode qrCode1 = new QRCode(qrGenerator.CreateQrCode(qrCode.QrCode, QRCodeGenerator.ECCLevel.Q));
-                qrCodeImage.Source = Convert(qrCode1.GetGraphic(3));
+                QRCode qrCodeGraphic = new QRCode(qrGenerator.CreateQrCode(qrCode.QrCode, QRCodeGenerator.ECCLevel.Q));
+                qrCodeImage.Source = Convert(qrCodeGraphic.GetGraphic(3));
             }
-            System.Threading.Tasks.Task.Run(() => this.initialize());
+            Task.Run(() => this.initialize());
             PluginHelpers.Debug(PluginContext.Log, "PaymentWindow.ContentRendered :: finished");
         }
 
@@ -163,7 +163,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             this.btnCloseStatus(true);
             ObservableEventsHelpers.DisplayNotifyPublish?.Invoke(Front.Api.TelCellPaymentPlugin.Resources.Language.GetPaymentBillStatusResponse_SendRequestToHost);
             bool isFinished = false;
-            int iCntr = 0;
+            int attempt = 0;
             // Закрытие окна отменяет опрос
             while (!token.IsCancellationRequested)
             {
@@ -216,14 +216,14 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                     }
                 } 
 
-                if (isFinished || iCntr > 40)
+                if (isFinished || attempt > 40)
                 {
                     break;
                 }
-                iCntr++;
-                System.Threading.Thread.Sleep(2500);
+                attempt++;
+                Thread.Sleep(2500);
                 ObservableEventsHelpers.DisplayNotifyPublish?.Invoke(Front.Api.TelCellPaymentPlugin.Resources.Language.GetPaymentBillStatusResponse_SendRequestToHost);
-                System.Threading.Thread.Sleep(2500);
+                Thread.Sleep(2500);
             }
 
             this.btnCloseStatus(true);
@@ -236,7 +236,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void CcvWindow_OnClosing(object sender, CancelEventArgs e)
+        private void Window_OnClosing(object sender, CancelEventArgs e)
         {
             PluginHelpers.Debug(PluginContext.Log, "PaymentWindow.OnClosing :: started");
             _ct.Cancel();
@@ -249,7 +249,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private async void btnClose_Click(object sender, RoutedEventArgs e)
+        private void btnClose_Click(object sender, RoutedEventArgs e)
         {
             PluginHelpers.Debug(PluginContext.Log, "PaymentWindow.btnClose :: started");
             LocalInvoke(this.Close);
