@@ -70,26 +70,26 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 				ErrorDescription = string.Empty,
 				Context = null
 			};
-			string text = string.Empty;
+			string requestString = string.Empty;
 			// The action chooses which prepared string of the invoice data is sent; an unlisted
 			// action sends an empty string.
 			switch (action)
 			{
 			case EnumTelCellSending.PayByClientQr:
-				text = telcellData.BillData.ToClientQrPaymentString();
+				requestString = telcellData.BillData.ToClientQrPaymentString();
 				break;
 			case EnumTelCellSending.Bill:
-				text = telcellData.RequestBillString;
+				requestString = telcellData.RequestBillString;
 				break;
 			case EnumTelCellSending.Cancel:
-				text = telcellData.RequestCancelString;
+				requestString = telcellData.RequestCancelString;
 				break;
 			case EnumTelCellSending.Reject:
-				text = telcellData.RequestClearString;
+				requestString = telcellData.RequestClearString;
 				break;
 			}
-			PluginHelpers.Debug(PluginContext.Log, "GetPaymentBillStatusResponse :: =>\n" + text);
-			IRestRequest restRequest = DefaultRequest(text);
+			PluginHelpers.Debug(PluginContext.Log, "GetPaymentBillStatusResponse :: =>\n" + requestString);
+			IRestRequest restRequest = DefaultRequest(requestString);
 			IRestResponse restResponse = restClient.Execute(restRequest);
 			if (restResponse.ResponseStatus == ResponseStatus.Completed)
 			{
