@@ -22,7 +22,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
 	{
 		private static readonly string dbName = $"telcelldb_{PluginHelpers.VersionDB}.sdf";
 		private static readonly object _lock = new object();
-		private object lockShiftControlDBContext = new object();
+		private object lockDBContext = new object();
 
 		private static volatile TelCellPaymentContext _instance;
 
@@ -112,7 +112,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
 					{
 						OrderId = orderId,
 						TransactionDateTime = DateTime.Now,
-						State = 0,
+						State = (int)EnumTelCellState.NEW,
 						Precheque = pre,
 					};
 
@@ -131,7 +131,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
 		{
 			try
 			{
-				lock (lockShiftControlDBContext)
+				lock (lockDBContext)
 				{
 					return func.Invoke();
 				}
@@ -148,7 +148,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
 		{
 			try
 			{
-				lock (lockShiftControlDBContext)
+				lock (lockDBContext)
 				{
 					action.Invoke();
 				}

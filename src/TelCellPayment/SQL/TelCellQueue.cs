@@ -75,7 +75,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
             ExecuteDatabaseOperation(() =>
             {
                 PluginContext.Log.Debug("TelCellQueue.DeleteAllFinished :: Started.");
-                IQueryable<Queue> q = _instance.Queue.Where(s => s.State == 2 || s.Timeout < DateTime.Now);
+                IQueryable<Queue> q = _instance.Queue.Where(s => s.State == (int)EnumTelCellSendingState.Finished || s.Timeout < DateTime.Now);
                 _instance.Queue.DeleteAllOnSubmit(q);
                 _instance.SubmitChanges();
                 PluginContext.Log.Debug("TelCellQueue.DeleteAllFinished :: All finished and timed out orders removed from queue.");
@@ -101,7 +101,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
             return ExecuteDatabaseOperation(() =>
             {
                 Queue q = _instance.Queue.FirstOrDefault(o =>
-                    o.OrderId == orderId && (o.State == 0 || o.State == 1) && o.Timeout > DateTime.Now);
+                    o.OrderId == orderId && (o.State == (int)EnumTelCellSendingState.New || o.State == (int)EnumTelCellSendingState.Recieved) && o.Timeout > DateTime.Now);
                 return q != null;
             });
         }
@@ -186,7 +186,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
         {
             return ExecuteDatabaseOperation(() =>
             {
-                return (from grouping in _instance.Queue.Where(g => g.State == 2 || g.Timeout < DateTime.Now).ToList()
+                return (from grouping in _instance.Queue.Where(g => g.State == (int)EnumTelCellSendingState.Finished || g.Timeout < DateTime.Now).ToList()
                     select new QueueClass
                     {
                         OrderId = grouping.OrderId,
@@ -200,7 +200,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
         {
             return ExecuteDatabaseOperation(() =>
             {
-                return (from grouping in _instance.Queue.Where(g => g.State == 1).ToList()
+                return (from grouping in _instance.Queue.Where(g => g.State == (int)EnumTelCellSendingState.Recieved).ToList()
                     select new QueueClass
                     {
                         OrderId = grouping.OrderId,
@@ -215,8 +215,8 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
             return ExecuteDatabaseOperation(() =>
             {
                 Queue grouping = PluginHelpers.Config.RestaurantMode
-                    ? _instance.Queue.FirstOrDefault(ga => ga.OrderId == orderId && ga.State == 1)
-                    : _instance.Queue.FirstOrDefault(ga => ga.OrderId == orderId && ga.State == 3);
+                    ? _instance.Queue.FirstOrDefault(ga => ga.OrderId == orderId && ga.State == (int)EnumTelCellSendingState.Recieved)
+                    : _instance.Queue.FirstOrDefault(ga => ga.OrderId == orderId && ga.State == (int)EnumTelCellSendingState.NewManual);
 
                 if (grouping != null)
                 {
@@ -237,7 +237,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
         {
             return ExecuteDatabaseOperation(() =>
             {
-                return (from grouping in _instance.Queue.Where(g => g.State == 0).ToList()
+                return (from grouping in _instance.Queue.Where(g => g.State == (int)EnumTelCellSendingState.New).ToList()
                     select new QueueClass
                     {
                         OrderId = grouping.OrderId,
@@ -275,16 +275,16 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
         private static readonly object _lock = new object();
         private static MappingSource mappingSource = new AttributeMappingSource();
         private static volatile TelCellQueue _instance;
-        private readonly object lockShiftControlDBContext = new object();
+        private readonly object lockDBContext = new object();
 
         public static void CreateDB()
         {
-            var datastorage1 = PluginContext.Integration.GetDataStorageDirectoryPath();
-            string storagePath1 = SQL40.EnsureStoragePath(datastorage1);
+            var dataStorage = PluginContext.Integration.GetDataStorageDirectoryPath();
+            string storagePath = SQL40.EnsureStoragePath(dataStorage);
 
-            Directory.CreateDirectory(storagePath1);
+            Directory.CreateDirectory(storagePath);
 
-            var dbPath = Path.Combine(storagePath1, dbName);
+            var dbPath = Path.Combine(storagePath, dbName);
             PluginContext.Log.Info("Database path : " + dbPath);
             PluginHelpers.DBQueue = GetInstance($"Persist Security Info = False; Data Source = \"{dbPath}\"; File Mode = 'Read Write'; Max Database Size = 2048; SSCE:Default Lock Timeout=300000; Flush interval = 1");
             try
@@ -308,7 +308,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
         {
             try
             {
-                lock (lockShiftControlDBContext)
+                lock (lockDBContext)
                 {
                     return func();
                 }
@@ -326,7 +326,7 @@ namespace Brarovo.Front.Api.TelCellPayment.SQL
         {
             try
             {
-                lock (lockShiftControlDBContext)
+                lock (lockDBContext)
                 {
                     action();
                 }
