@@ -80,7 +80,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             {
                 subscriptions = new CompositeDisposable
                 {
-                    ObservableEventsHelpers.TimerBlockerChanged.Subscribe(MyTaskStop),
+                    ObservableEventsHelpers.TimerBlockerChanged.Subscribe(PauseOrResumeTimer),
                     uploader
                 };
                 subscriptions.Add(PluginContext.Operations.RegisterPaymentSystem(telCellPaymentProcessor, false));
@@ -140,17 +140,17 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             TelCellExtensions.DeleteTelCellDataFromOrder(order);
         }
 
-        private void MyTaskStop(bool paused)
+        private void PauseOrResumeTimer(bool paused)
         {
             paymentPaused = paused;
             if (paused)
             {
-                PluginHelpers.Debug(PluginContext.Log, $@"MyTaskStop : paused");
+                PluginHelpers.Debug(PluginContext.Log, $@"PauseOrResumeTimer : paused");
                 sendingQueueTimer?.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan); // Пауза на время оплаты
             }
             else
             {
-                PluginHelpers.Debug(PluginContext.Log, $@"MyTaskStop : started");
+                PluginHelpers.Debug(PluginContext.Log, $@"PauseOrResumeTimer : started");
                 sendingQueueTimer?.Change(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30)); // Запустить таймер
             }
         }
@@ -175,7 +175,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             }
         }
 
-        private void MyTask()
+        private void CheckOrdersInBill()
         {
             Task task = new Task(() =>
             {
@@ -183,7 +183,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 
                 if (!activeOrders.Any()) return;
 
-                PluginHelpers.Debug(PluginContext.Log, "MyTask :: started.");
+                PluginHelpers.Debug(PluginContext.Log, "CheckOrdersInBill :: started.");
                 
                 try
                 {
@@ -265,7 +265,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
                     PluginContext.Log.Error("GetPaymentStatusQueue (Exception)", e);
                 }
 
-                PluginHelpers.Debug(PluginContext.Log, "MyTask :: completed.");
+                PluginHelpers.Debug(PluginContext.Log, "CheckOrdersInBill :: completed.");
             });
             task.Start();
             task.Wait();
@@ -279,7 +279,7 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
             // Проверка состояния счета
             lock (senderLock)
             {
-                MyTask();
+                CheckOrdersInBill();
             }
 
             if (!paymentPaused) sendingQueueTimer?.Change(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30)); // Запустить таймер, если оплата его не остановила

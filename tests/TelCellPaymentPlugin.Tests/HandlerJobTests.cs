@@ -95,7 +95,7 @@ namespace TelCellPaymentPlugin.Tests
             TestHost.Handle("ScreenChangedSubscribe", new OrderEditScreen(onScreen));
             try
             {
-                TestHost.Handle("MyTask");
+                TestHost.Handle("CheckOrdersInBill");
             }
             finally
             {
