@@ -13,7 +13,7 @@ using Plugin = Brarovo.Front.Api.TelCellPaymentPlugin.TelCellPaymentPlugin;
 
 namespace TelCellPaymentPlugin.Tests
 {
-    /// <summary>The plug-in's handlers of the host's notifications and its timer pass (J8-J13).</summary>
+    /// <summary>The plug-in's handlers of the host's notifications and its timer pass.</summary>
     [Collection("host")]
     public class HandlerJobTests
     {

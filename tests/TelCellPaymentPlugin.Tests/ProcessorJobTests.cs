@@ -11,7 +11,7 @@ using Plugin = Brarovo.Front.Api.TelCellPaymentPlugin.TelCellPaymentPlugin;
 
 namespace TelCellPaymentPlugin.Tests
 {
-    /// <summary>What the host calls on the registered processor (J2, J5, J6, J7).</summary>
+    /// <summary>What the host calls on the registered processor.</summary>
     [Collection("host")]
     public class ProcessorJobTests
     {
