@@ -37,11 +37,11 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin.InternalClasses
         /// </summary>
         public string Value { get; set; }
 
-        public TelCellResponseSettings(string n, EnumTelCellResponseSettingsType t, int o = 0)
+        public TelCellResponseSettings(string name, EnumTelCellResponseSettingsType type, int offset = 0)
         {
-            this.Name = n;
-            this.Type = t;
-            this.Offset = o;
+            this.Name = name;
+            this.Type = type;
+            this.Offset = offset;
         }
 
         /// <summary>
