@@ -182,7 +182,6 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 						});
 					}
 				}
-				CancellationTokenSource cts = new CancellationTokenSource();
 				PaymentWindow paymentWindow = null;
 				PluginHelpers.Debug(PluginContext.Log, "Pay  :: external screen started");
 				// Read after GenerateQrData so the window gets the invoice data created above.
@@ -198,7 +197,6 @@ namespace Brarovo.Front.Api.TelCellPaymentPlugin
 						{
 							paymentWindow = new PaymentWindow(orderExistData, uploader, payByClientQr ? EnumTelCellSending.PayByClientQr : EnumTelCellSending.Bill);
 							paymentWindow.ShowDialog();
-							cts.Cancel();
 						}
 						catch (Exception ex)
 						{
